@@ -103,6 +103,7 @@ public class CardBattle : MonoBehaviour
             if (pickupText != null) pickupText.text = "ЗАБРАТЬ КЛАВИШИ";
         }
         if (restartButton != null) restartButton.onClick.AddListener(RestartGame);
+        if (pickupButton != null) pickupButton.onClick.AddListener(OnPickupClicked);
         RestartGame();
     }
 
