@@ -179,11 +179,11 @@ public class CardBattleTests : IDisposable
     [Fact]
     public void AttackerRefillsFirst()
     {
-        Deal("Q E", "W R", "T Y U I O");
+        Deal("Q E", "A", "T Y U I O");
         DragKey("Q");
         scene.Settle();
-        Assert.Equal("Колода: 0    Соперник: 5", scene.battle.statusText.text);
-        Assert.Equal("E", Hand);
+        Assert.Equal("Колода: 0    Соперник: 2", scene.battle.statusText.text);
+        Assert.Equal("E T Y U I O", Hand);
     }
 
     [Theory]
@@ -248,17 +248,17 @@ public class CardBattleTests : IDisposable
 
     [Theory]
     [InlineData("CTRL", "C", "Не та клавиша для CTRL! Обе потеряны.")]
-    [InlineData("SHIFT", "A", "Слишком слабая клавиша для SHIFT! Обе потеряны.")]
+    [InlineData("SHIFT", "E", "Слишком слабая клавиша для SHIFT! Обе потеряны.")]
     public void MisfiredComboLosesBothKeysAndThePlayerStillDefends(string modifier, string key, string misfireHint)
     {
-        CatAttacks(modifier + " " + key + " E", "S T");
+        CatAttacks(modifier + " " + key + " R", "D T");
         DragKey(modifier);
         DragKey(key);
         Assert.Equal(misfireHint, Hint);
         scene.Settle();
-        Assert.Equal("E", Hand);
-        Assert.Equal("S", Table);
-        Assert.Equal("Отбей: S (перетащи клавишу или жми ЗАБРАТЬ)", Hint);
+        Assert.Equal("R", Hand);
+        Assert.Equal("D", Table);
+        Assert.Equal("Отбей: D (перетащи клавишу или жми ЗАБРАТЬ)", Hint);
         Assert.True(scene.battle.pickupButton.interactable);
     }
 
