@@ -364,7 +364,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime = 1f / 60f;
+        public static float deltaTime { get { return 1f / 60f; } }
 
         public static float time { get; internal set; }
     }
