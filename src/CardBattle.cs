@@ -46,6 +46,7 @@ public class CardBattle : MonoBehaviour
     private GameObject defendVisualObj;
     private GameObject modifierVisualObj;
     private GameObject comboSecondVisualObj;
+    private List<GameObject> flyingCards = new List<GameObject>();
 
     private HorizontalLayoutGroup handLayout;
     private Coroutine typewriterRoutine;
@@ -59,7 +60,7 @@ public class CardBattle : MonoBehaviour
 
     enum CardKind { Regular, Special }
     enum Suit { Top, Home, Bottom }
-    enum Phase { PlayerAttack, PlayerDefend, AiAttack, AiDefend, Over }
+    enum Phase { PlayerAttack, PlayerDefend, AiAttack, AiDefend, Resolving, Over }
     enum CatEmotion { Normal, Surprised, Sad, Attacking, Thinking, Sly }
 
     static readonly Dictionary<CatEmotion, string> FACES = new Dictionary<CatEmotion, string> {
@@ -120,6 +121,9 @@ public class CardBattle : MonoBehaviour
         if (modifierVisualObj != null) Destroy(modifierVisualObj);
         if (comboSecondVisualObj != null) Destroy(comboSecondVisualObj);
         attackVisualObj = defendVisualObj = modifierVisualObj = comboSecondVisualObj = null;
+        // Copies still in flight are destroyed here, since their stopped coroutines no longer do it.
+        foreach (GameObject flying in flyingCards) Destroy(flying);
+        flyingCards.Clear();
 
         tableAttack = null;
         tableDefend = null;
@@ -232,6 +236,7 @@ public class CardBattle : MonoBehaviour
             ClearComboVisuals();
             pendingModifier = null;
         }
+        phase = Phase.Resolving;
         StartCoroutine(PickupRoutine("player"));
     }
 
@@ -247,6 +252,17 @@ public class CardBattle : MonoBehaviour
         {
             if (card.kind == CardKind.Special)
             {
+                // With only special keys in hand the player passes the attack to the cat, as the
+                // cat does in AiAttack.
+                if (!playerHand.Exists(c => c.kind == CardKind.Regular))
+                {
+                    Log("У тебя на руках только спецклавиши — ход переходит к коту.");
+                    attacker = "ai";
+                    phase = Phase.AiAttack;
+                    Refill();
+                    Invoke("AiAttack", TURN_START_DELAY);
+                    return false;
+                }
                 hintText.text = "Этой клавишей нельзя атаковать — она только для защиты!";
                 RebuildHandOnly();
                 return false;
@@ -311,6 +327,7 @@ public class CardBattle : MonoBehaviour
                     SetCatEmotion(CatEmotion.Normal);
                     CatSay("Вот так! Держи!");
                 }
+                phase = Phase.Resolving;
                 RenderUI();
                 StartCoroutine(ResolveAfterDelay(who, resolveDelay));
                 return true;
@@ -339,6 +356,7 @@ public class CardBattle : MonoBehaviour
                     CatSay("Хитрая комбинация, да?");
                 }
                 pendingModifier = null;
+                phase = Phase.Resolving;
                 hintText.text = (who == "player") ? "CTRL+X сработал!" : "Кот сделал CTRL+X!";
                 StartCoroutine(FinishCtrlCombo(who, true, null, null, resolveDelay));
             }
@@ -355,6 +373,7 @@ public class CardBattle : MonoBehaviour
                 string otherWho = (who == "player") ? "ai" : "player";
                 Card attackCard = tableAttack;
                 pendingModifier = null;
+                phase = Phase.Resolving;
                 hintText.text = (who == "player") ? "CTRL+Z сработал!" : "Кот отменил атаку!";
                 StartCoroutine(FinishCtrlCombo(who, false, attackCard, otherWho, resolveDelay));
             }
@@ -395,6 +414,7 @@ public class CardBattle : MonoBehaviour
                 }
                 hintText.text = (who == "player") ? "SHIFT сработал!" : "Кот отбился через SHIFT!";
                 pendingModifier = null;
+                phase = Phase.Resolving;
                 StartCoroutine(ResolveAfterDelay(who, resolveDelay));
             }
             else
@@ -483,11 +503,13 @@ public class CardBattle : MonoBehaviour
         // A temporary copy flies from the table to the taker; the real card is added to the hand
         // only after the flight.
         GameObject ghost = SpawnCardVisual(picked);
+        flyingCards.Add(ghost);
         RectTransform rt = ghost.GetComponent<RectTransform>();
 
         Vector3 from = (who == "player") ? handPanel.position : aiSpawnPoint.position;
         yield return StartCoroutine(FlyTo(rt, attackSlot.position, from));
         Destroy(ghost);
+        flyingCards.Remove(ghost);
 
         ClearComboVisuals();
         tableAttack = null;
@@ -657,9 +679,11 @@ public class CardBattle : MonoBehaviour
         if (stockPoint == null) yield break;
         Card placeholder = new Card { label = "?" };
         GameObject ghost = SpawnCardVisual(placeholder);
+        flyingCards.Add(ghost);
         RectTransform rt = ghost.GetComponent<RectTransform>();
         yield return StartCoroutine(FlyTo(rt, stockPoint.position, handPanel.position));
         Destroy(ghost);
+        flyingCards.Remove(ghost);
     }
 
     void CheckWin()

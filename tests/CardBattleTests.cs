@@ -138,13 +138,16 @@ public class CardBattleTests : IDisposable
     [Fact]
     public void PlayerDefendsWithAHigherKeyOfTheRowAndAttacksNext()
     {
-        CatAttacks("S E", "A T");
+        CatAttacks("S D E", "A T");
         DragKey("S");
         Assert.Equal("A S", Table);
+        // The exchange is decided: a second key or a pickup during the delay is not taken.
+        DragKey("D");
+        scene.Click(scene.battle.pickupButton);
         scene.Settle();
         Assert.Equal("", Table);
         Assert.Equal(PlayerAttacks, Hint);
-        Assert.Equal("E", Hand);
+        Assert.Equal("D E", Hand);
     }
 
     [Theory]
@@ -157,6 +160,7 @@ public class CardBattleTests : IDisposable
         DragKey(modifier);
         DragKey(key);
         Assert.Equal(comboHint, Hint);
+        scene.Click(scene.battle.pickupButton);
         scene.Settle();
         Assert.Equal(catAfter, Labels("aiHand"));
         Assert.Equal("E", Hand);
@@ -170,6 +174,7 @@ public class CardBattleTests : IDisposable
     {
         CatAttacks("E CTRL", "A S");
         if (armCombo) DragKey("CTRL");
+        scene.Click(scene.battle.pickupButton);
         scene.Click(scene.battle.pickupButton);
         scene.Settle();
         Assert.Equal(hand, Hand);
@@ -226,14 +231,17 @@ public class CardBattleTests : IDisposable
         Assert.Equal("S", Table);
     }
 
-    [Fact]
-    public void CtrlOrShiftDoesNotAttack()
+    [Theory]
+    [InlineData("CTRL Q", "", "Этой клавишей нельзя атаковать — она только для защиты!")]
+    [InlineData("CTRL SHIFT", "W", "Отбей: W (перетащи клавишу или жми ЗАБРАТЬ)")]
+    public void CtrlOrShiftDoesNotAttackAndWithNoLetterKeyPassesTheAttack(string player, string table, string hint)
     {
-        Deal("CTRL Q", "W");
+        Deal(player, "W E");
         DragKey("CTRL");
-        Assert.Equal("Этой клавишей нельзя атаковать — она только для защиты!", Hint);
-        Assert.Equal("CTRL Q", Hand);
-        Assert.Equal("", Table);
+        scene.Settle();
+        Assert.Equal(hint, Hint);
+        Assert.Equal(player, Hand);
+        Assert.Equal(table, Table);
     }
 
     [Fact]
