@@ -569,11 +569,11 @@ public class CardBattle : MonoBehaviour
     {
         if (aiHand.Count == 0) { CheckWin(); return; }
 
-        List<Card> levels = aiHand.FindAll(c => c.kind == CardKind.Regular);
+        List<Card> regularKeys = aiHand.FindAll(c => c.kind == CardKind.Regular);
 
         // With only special keys in hand the cat passes the attack to the player rather than
         // attacking.
-        if (levels.Count == 0)
+        if (regularKeys.Count == 0)
         {
             Log("У кота на руках только спецклавиши — он пропускает атаку.");
             SetCatEmotion(CatEmotion.Surprised);
@@ -585,8 +585,8 @@ public class CardBattle : MonoBehaviour
         }
 
         // The cat attacks with its lowest-rank regular key; special keys cannot attack.
-        Card worst = levels[0];
-        foreach (Card c in levels) { if (c.rank < worst.rank) worst = c; }
+        Card worst = regularKeys[0];
+        foreach (Card c in regularKeys) { if (c.rank < worst.rank) worst = c; }
         aiHand.Remove(worst);
         tableAttack = worst;
         attacker = "ai";
