@@ -800,15 +800,13 @@ public class CardBattle : MonoBehaviour
         
         for (int i = 0; i < playerHand.Count; i++)
         {
-            // The index is copied per card so each card keeps its own position in playerHand.
-            int idx = i;
             GameObject obj = Instantiate(cardButtonTemplate, handPanel);
             obj.SetActive(true);
             var txt = obj.GetComponentInChildren<TMP_Text>();
-            txt.text = playerHand[idx].ToString();
-            ApplyCardWidth(obj, playerHand[idx]);
+            txt.text = playerHand[i].ToString();
+            ApplyCardWidth(obj, playerHand[i]);
             var drag = obj.GetComponent<DraggableCard>();
-            drag.cardIndex = idx;
+            drag.cardIndex = i;
             drag.battle = this;
         }
     }
